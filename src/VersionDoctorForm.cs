@@ -14,7 +14,7 @@ namespace RalviDor
 {
     internal sealed class VersionDoctorForm : Form
     {
-        private const string ManifestUrl = "https://dl.pos-vendor.example/pos-updates/repair-latest.json";
+        private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("RALVIDOR_MANIFEST_URL") ?? "https://dl.pos-vendor.example/pos-updates/repair-latest.json";
         private const string FallbackUrl = "https://pos-vendor.example/";
 
         private readonly Color _blue = Color.FromArgb(21, 101, 192);

@@ -303,7 +303,7 @@ namespace RalviDor
             AddRoot(roots, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "CYSATIX POS"));
             try
             {
-                foreach (var process in System.Diagnostics.Process.GetProcessesByName("CYSATIX POS"))
+                foreach (var process in Process.GetProcessesByName("CYSATIX POS"))
                 {
                     try { AddRoot(roots, Path.GetDirectoryName(process.MainModule.FileName)); }
                     catch { }

@@ -209,7 +209,7 @@ namespace RalviDor
             }
             Directory.CreateDirectory(backupRoot);
 
-            List<String> moved = new List<String>();
+            List<string> moved = new List<string>();
             foreach (string name in new[] { "current", "pending", "downloading" })
             {
                 string src = Path.Combine(appDataDirectory, name);

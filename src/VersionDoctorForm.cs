@@ -403,7 +403,7 @@ namespace RalviDor
             string runtimeRoot = Path.Combine(appData, "CYSATIX-POS");
             Report(worker, 86, "正在备份并清理旧运行目录…");
             var cleanup = VersionDoctorEngine.PrepareCleanup(runtimeRoot, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
-            AppendLogSafe("旧运行文件已备份到：" + cleanup.BackupRoot);
+            AppendLog("旧运行文件已备份到：" + cleanup.BackupRoot);
             ClearRendererCaches();
 
             string extractRoot = Path.Combine(downloads, "CYSATIX-POS-v" + versionSlug);
@@ -548,7 +548,5 @@ namespace RalviDor
             }
             _details.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + message + Environment.NewLine);
         }
-
-        private void AppendLogSafe(string message) { AppendLog(message); }
     }
 }

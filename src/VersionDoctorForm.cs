@@ -270,8 +270,8 @@ namespace RalviDor
             _latestRelease = _detection.Latest;
             _latestValue.Text = _detection.Latest == null ? "读取失败" : _detection.Latest.Version.DisplayVersion;
             _runtimeValue.Text = _detection.Runtime == null ? "未检测到" : _detection.Runtime.Version.DisplayVersion + (_detection.Runtime.HasDeviceIdSupport ? "（支持设备 ID）" : "（缺少设备 ID 支持）");
-            _decisionValue.Text = _detection.Decision.ShouldRepair ? "需要修复" : "已是最新版本";
-            _decisionValue.ForeColor = _detection.Decision.ShouldRepair ? _red : Color.FromArgb(46, 125, 50);
+            _decisionValue.Text = _detection.Decision.ShouldRepair ? "需要修复" : _detection.Latest == null ? "无法确认最新版本" : "已是最新版本";
+            _decisionValue.ForeColor = _detection.Decision.ShouldRepair || _detection.Latest == null ? _red : Color.FromArgb(46, 125, 50);
             _downloadLink.Text = _detection.Latest == null ? FallbackUrl : _detection.Latest.DownloadUrl;
             _repairButton.Enabled = _detection.Decision.ShouldRepair;
             AppendLog(_detection.ManifestNote);
@@ -307,6 +307,7 @@ namespace RalviDor
                 {
                     try { AddRoot(roots, Path.GetDirectoryName(process.MainModule.FileName)); }
                     catch { }
+                    finally { process.Dispose(); }
                 }
             }
             catch { }

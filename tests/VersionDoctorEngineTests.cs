@@ -4,6 +4,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace RalviDor.Tests
@@ -63,6 +65,38 @@ namespace RalviDor.Tests
             Assert.True(decision.ShouldRepair);
             Assert.Contains("1.2.0+40", decision.Reason);
             Assert.Contains("1.3.0+42", decision.Reason);
+        }
+
+        [Fact]
+        public void DetectWithoutManifestShowsLatestVersionUnconfirmed()
+        {
+            Environment.SetEnvironmentVariable("RALVIDOR_MANIFEST_URL", "http://127.0.0.1:1/repair-latest.json");
+            var texts = new List<string>();
+            var thread = new Thread(() =>
+            {
+                using (var form = (Form)Activator.CreateInstance(typeof(VersionDoctorEngine).Assembly.GetType("RalviDor.VersionDoctorForm")))
+                {
+                    form.Show();
+                    DateTime end = DateTime.Now.AddSeconds(30);
+                    while (DateTime.Now < end && !Texts(form).Any(text => text.Contains("结论：")))
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(20);
+                    }
+                    texts.AddRange(Texts(form));
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+
+            Assert.Contains("无法确认最新版本", texts);
+            Assert.DoesNotContain("已是最新版本", texts);
+        }
+
+        private static IEnumerable<string> Texts(Control control)
+        {
+            return new[] { control.Text }.Concat(control.Controls.Cast<Control>().SelectMany(Texts));
         }
 
         [Fact]
